@@ -85,7 +85,7 @@ namespace HyperVMgr
             {
                 XmlElement xe = (XmlElement)xn;
                 XmlNode xeChild = xn.ChildNodes.Item(0);
-                if (xeChild.Value == "FALSE")
+                if (xeChild.InnerText == "FALSE")
                 {
                     xeChild.InnerText = "TRUE";
                 }

@@ -7,12 +7,6 @@ using Microsoft.Win32;
 
 namespace HyperVMgr
 {
-    internal enum ReturnCode : uint
-    {
-        Completed = 0,
-        Started = 4096
-    }
-
     internal enum ResourceType : ushort
     {
         Other = 1
