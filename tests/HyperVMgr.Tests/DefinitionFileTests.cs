@@ -3,34 +3,12 @@ using System.IO;
 using System.Xml;
 using HyperVMgr;
 using Xunit;
+using static HyperVMgr.Tests.Files;
 
 namespace HyperVMgr.Tests
 {
     public class DefinitionFileTests
     {
-        static bool IsV2
-        {
-            get
-            {
-                Version v = Environment.OSVersion.Version;
-                return v.Major >= 6 && v.Minor >= 2;
-            }
-        }
-
-        static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "hvm-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
-        static string Write(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         static XmlDocument Load(string path)
         {
             XmlDocument doc = new XmlDocument();

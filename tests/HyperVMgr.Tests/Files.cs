@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using HyperVMgr;
+using Xunit;
+
+// One stand-in host serves the whole test process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HyperVMgr.Tests
+{
+    static class Files
+    {
+        internal static bool IsV2
+        {
+            get
+            {
+                Version v = Environment.OSVersion.Version;
+                return v.Major >= 6 && v.Minor >= 2;
+            }
+        }
+
+        internal static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "hvm-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        internal static string Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>
+        /// Writes a definition of a machine with a GUID of its own, two processors and one disk into
+        /// package\Virtual Machines, and imports it through the library under newName.
+        /// </summary>
+        internal static string Import(string package, string newName)
+        {
+            string guid = Guid.NewGuid().ToString().ToUpperInvariant();
+            string definition = Write(package + "/Virtual Machines/" + guid + ".xml",
+                "<configuration><name>defined</name><id>" + guid + "</id><processors>2</processors><pathname>C:\\" + guid + ".vhd</pathname></configuration>");
+            Assert.Equal(guid, CImportVirtualSystemEx.ImportVirtualSystemEx_Vs(definition, package, false, newName));
+            return guid;
+        }
+    }
+}
