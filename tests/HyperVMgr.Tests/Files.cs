@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using HyperVMgr;
 using Xunit;
 
@@ -44,6 +46,12 @@ namespace HyperVMgr.Tests
                 "<configuration><name>defined</name><id>" + guid + "</id><processors>2</processors><pathname>C:\\" + guid + ".vhd</pathname></configuration>");
             Assert.Equal(guid, CImportVirtualSystemEx.ImportVirtualSystemEx_Vs(definition, package, false, newName));
             return guid;
+        }
+
+        /// <summary>The machine's VmName element in the library's listing, or null.</summary>
+        internal static XElement Listed(string guid)
+        {
+            return XElement.Parse(cHyperVVmData.FindAllVmsAndData()).Elements("VmName").FirstOrDefault(vm => (string)vm.Element("ID") == guid);
         }
     }
 }
