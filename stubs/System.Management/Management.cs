@@ -22,8 +22,7 @@ namespace System.Management
     public class ManagementScope
     {
         public ManagementScope(string path) : this(path, null) { }
-        public ManagementScope(string path, ConnectionOptions options) { Path = new ManagementPath(path); }
-        public ManagementPath Path { get; set; }
+        public ManagementScope(string path, ConnectionOptions options) { }
         public void Connect() { }
     }
 
@@ -37,7 +36,7 @@ namespace System.Management
     public class ObjectQuery
     {
         public ObjectQuery(string query) { QueryString = query; }
-        public string QueryString { get; set; }
+        internal string QueryString;
     }
 
     public class SelectQuery : ObjectQuery
