@@ -119,11 +119,6 @@ namespace System.Management
             return Related(settings.Path, null, "Msvm_SettingsDefineState")[0];
         }
 
-        static Instance SettingsOf(Instance system)
-        {
-            return Related(system.Path, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState")[0];
-        }
-
         static Definition Read(string file)
         {
             XElement root = XElement.Load(file);
@@ -247,7 +242,7 @@ namespace System.Management
             string folder = true.Equals(settings["CreateVmExportSubdirectory"]) ? Path.Combine(exportDirectory, (string)system["ElementName"]) : exportDirectory;
             folder = Path.Combine(folder, "Virtual Machines");
             Directory.CreateDirectory(folder);
-            Instance vssd = SettingsOf(system);
+            Instance vssd = Related(system.Path, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState")[0];
             List<Instance> disks = Related(vssd.Path, "Msvm_ResourceAllocationSettingData", null).Where(r => r["Connection"] != null).ToList();
             XElement definition = xmlForm
                 ? new XElement("configuration", new XElement("name", system["ElementName"]), new XElement("id", system["Name"]),

@@ -29,12 +29,12 @@ namespace HyperVMgr.Tests
         public void FindAllVmsAndDataListsEachMachineButTheHost()
         {
             string package = NewFolder();
-            string guid = Import(package, "listed");
+            string guid = Import(package, null);
 
             string listing = cHyperVVmData.FindAllVmsAndData();
 
             Assert.StartsWith("<Vm><VmName>", listing);
-            Assert.Contains("<VmName><ID>" + guid + "</ID><ElementName><![CDATA[listed]]></ElementName><EnabledState>3</EnabledState>"
+            Assert.Contains("<VmName><ID>" + guid + "</ID><ElementName><![CDATA[defined]]></ElementName><EnabledState>3</EnabledState>"
                 + (IsV2 ? "<NumberofProcessors>2</NumberofProcessors>" : "")
                 + "<VHDFile><![CDATA[C:\\" + guid + ".vhd]]></VHDFile><SnapshotDataRoot><![CDATA[" + package + "\\Snapshots]]></SnapshotDataRoot></VmName>", listing);
             Assert.DoesNotContain("<ID>" + Environment.MachineName + "</ID>", listing);
