@@ -20,7 +20,7 @@ namespace HyperVMgr
 
             // No snapshot configuration is copied and storage is left out, so only the machine
             // definition and runtime data are exported.
-            vmExportSetting["CopySnapshotConfiguration"] = 0;
+            vmExportSetting["CopySnapshotConfiguration"] = 1;
             vmExportSetting["CopyVmRuntimeInformation"] = true;
             vmExportSetting["CopyVmStorage"] = false;
             vmExportSetting["CreateVmExportSubdirectory"] = true;
@@ -32,8 +32,8 @@ namespace HyperVMgr
         }
 
         /// <summary>
-        /// Returns 0 on success, the job's error code when the job fails, and 4096 when the call
-        /// itself is rejected.
+        /// Returns 0 on success, the job's error code when the job fails, 32773 when no machine has
+        /// the given GUID, and 4096 when the call itself is rejected.
         /// </summary>
         static public UInt32 ExportVirtualSystemExConfigOnly(string vmNameGuid, string exportDirectory)
         {
@@ -51,7 +51,7 @@ namespace HyperVMgr
             OperatingSystem osver = System.Environment.OSVersion;
             // The same 6.2 version test as GetManagementScope picks the method name, so the method
             // always matches the namespace chosen for the scope.
-            if ((osver.Version.Major >= 6) && (osver.Version.Minor >= 2))
+            if (osver.Version >= new Version(6, 2))
             {
                 inParams = virtualSystemService.GetMethodParameters("ExportSystemDefinition");
             }
@@ -62,8 +62,12 @@ namespace HyperVMgr
 
             ManagementObject targetComputer = cHyperVUtility.GetTargetComputerByGuid(vmNameGuid, scope);
 
-            // Throws NullReferenceException when no machine has the given GUID, since the lookup
-            // returns null.
+            if (targetComputer == null)
+            {
+                inParams.Dispose();
+                virtualSystemService.Dispose();
+                return (uint)ReturnCode.InvalidParameter;
+            }
             inParams["ComputerSystem"] = targetComputer.Path.Path;
 
             if (!Directory.Exists(exportDirectory))
@@ -76,7 +80,7 @@ namespace HyperVMgr
             inParams["ExportSettingData"] = GetConfigOnlyVirtualSystemExportSettingDataInstance(scope);
 
             ManagementBaseObject outParams;
-            if ((osver.Version.Major >= 6) && (osver.Version.Minor >= 2))
+            if (osver.Version >= new Version(6, 2))
             {
                 outParams = virtualSystemService.InvokeMethod("ExportSystemDefinition", inParams, null);
             }

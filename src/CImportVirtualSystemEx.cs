@@ -201,7 +201,7 @@ namespace HyperVMgr
         public static string ImportVirtualSystemEx_Vs(string vmDefinitionPath, string importDirectory, bool generateNewID, string strNewVmName)
         {
             OperatingSystem osver = System.Environment.OSVersion;
-            if ((osver.Version.Major >= 6) && (osver.Version.Minor >= 2))
+            if (osver.Version >= new Version(6, 2))
             {
                 return ImportVmWin2012R2(vmDefinitionPath, importDirectory, generateNewID, strNewVmName);
             }
@@ -337,10 +337,13 @@ namespace HyperVMgr
             ManagementScope scope =
                 new ManagementScope(@"root\virtualization\v2");
 
-            // A GUID that matches no machine makes targetComputer null and the Path access throws.
             using (ManagementObject targetComputer =
                 cHyperVUtility.GetTargetComputerByGuid(strNameGUID, scope))
             {
+                if (targetComputer == null)
+                {
+                    return (uint)ReturnCode.InvalidParameter;
+                }
                 using (ManagementObject virtualSystemManagementService =
                     cHyperVUtility.GetVirtualMachineManagementService(scope))
                 {
@@ -370,7 +373,7 @@ namespace HyperVMgr
         public static uint DestroyVirtualSystem(string strNameGUID)
         {
             OperatingSystem osver = System.Environment.OSVersion;
-            if ((osver.Version.Major >= 6) && (osver.Version.Minor >= 2))
+            if (osver.Version >= new Version(6, 2))
             {
                 return DestroySystemV2(strNameGUID);
             }
@@ -388,28 +391,41 @@ namespace HyperVMgr
             ManagementObject targetComputer =
                 cHyperVUtility.GetTargetComputerByGuid(strNameGUID, scope);
 
-            // Throws when no machine has the given GUID, since the lookup returns null.
+            if (targetComputer == null)
+            {
+                inParams.Dispose();
+                virtualSystemService.Dispose();
+                return (uint)ReturnCode.InvalidParameter;
+            }
             inParams["ComputerSystem"] = targetComputer.Path.Path;
 
             ManagementBaseObject outParams =
                 virtualSystemService.InvokeMethod("DestroyVirtualSystem", inParams, null);
 
+            uint retVal = 0;
             if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Started)
             {
-                // The job result is ignored and any other return value falls through, so the
-                // method always returns 0 once the call is made.
-                cHyperVUtility.JobCompleted(outParams, scope);
+                // A failed job gives its error code, and any other return value is returned as it is.
+                ushort uiErrorCode = 0;
+                if (!cHyperVUtility.JobCompleted(outParams, scope, ref uiErrorCode))
+                {
+                    retVal = uiErrorCode;
+                }
             }
             else if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Completed)
             {
                 Console.WriteLine("VM '{0}' were deleted successfully.", targetComputer["ElementName"]);
+            }
+            else
+            {
+                retVal = (uint)outParams["ReturnValue"];
             }
 
             inParams.Dispose();
             outParams.Dispose();
             targetComputer.Dispose();
             virtualSystemService.Dispose();
-            return 0;
+            return retVal;
         }
 
         #endregion

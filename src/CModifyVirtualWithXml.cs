@@ -194,7 +194,7 @@ namespace HyperVMgr
         public static uint ModifyVirtualDiskPath(string strVmXmlPath, string vmOldDiskPath, string vmNewDiskPath)
         {
             System.OperatingSystem osInfo = System.Environment.OSVersion;
-            if (osInfo.Version.Major >= 6 && osInfo.Version.Minor >= 2)//win8
+            if (osInfo.Version >= new Version(6, 2))//win8
             {
                 return ModifyXmlDiskPath_V2(strVmXmlPath, vmOldDiskPath, vmNewDiskPath);
             }

@@ -101,8 +101,8 @@ namespace HyperVMgr
                                 result.AppendFormat("<Name>{0}</Name>",summary["Name"].ToString());
                                 break;
 
-                            // CDATA lets characters such as < or & in a name pass through without
-                            // being parsed as markup.
+                            // CDATA lets characters such as < or & in a name or notes pass through
+                            // without being parsed as markup.
                             case 1:
                                 // 有的虚拟机名字中含有乱码
                                 result.AppendFormat("<ElementName><![CDATA[{0}]]></ElementName>", summary["ElementName"].ToString());
@@ -113,7 +113,7 @@ namespace HyperVMgr
                                 break;
 
                             case 3:
-                                result.AppendFormat("<Notes>{0}<Notes>", summary["Notes"].ToString());
+                                result.AppendFormat("<Notes><![CDATA[{0}]]></Notes>", summary["Notes"].ToString());
                                 break;
 
                             case 4:

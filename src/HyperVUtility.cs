@@ -90,12 +90,12 @@ namespace HyperVMgr
             {
                 if (valueName == "Version")
                 {
-                    // Closes only the LocalMachine root; the opened subkey is left for the garbage
-                    // collector.
+                    subKey.Close();
                     RKey.Close();
                     return true;
                 }
             }
+            subKey.Close();
             RKey.Close();
             return false;
         }
@@ -164,7 +164,7 @@ namespace HyperVMgr
 
         /// <summary>
         /// Polls the job every 500 ms while it is Starting or Running and returns true for
-        /// Completed, CompletedWithWarnings, Terminated and Killed; New, Suspended, Exception and
+        /// Completed and CompletedWithWarnings; New, Suspended, Terminated, Killed, Exception and
         /// other states return false.
         /// </summary>
         public static bool JobCompleted(ManagementBaseObject outParams, ManagementScope scope)
@@ -199,8 +199,6 @@ namespace HyperVMgr
             {
                 case JobState.Completed:
                 case JobState.CompletedWithWarnings:
-                case JobState.Terminated:
-                case JobState.Killed:
                     return true;
                 default:
                     return false;
@@ -237,8 +235,6 @@ namespace HyperVMgr
             {
                 case JobState.Completed:
                 case JobState.CompletedWithWarnings:
-                case JobState.Terminated:
-                case JobState.Killed:
                     return true;
                 default:
                     return false;
@@ -402,14 +398,14 @@ namespace HyperVMgr
         }
 
         /// <summary>
-        /// Version 6.2 or later selects the v2 namespace. Because the minor number is tested on its
-        /// own, a version such as 10.0 fails the test and gets the older namespace.
+        /// Version 6.2 or later, 10.0 among them, selects the v2 namespace; earlier versions get the
+        /// older one.
         /// </summary>
         public static string GetManagementScope()
         {
             OperatingSystem osver = Environment.OSVersion;
 
-            if ((osver.Version.Major >= 6) && (osver.Version.Minor >= 2))
+            if (osver.Version >= new Version(6, 2))
             {
                 // use later version of scope
                 return @"root\virtualization\v2";

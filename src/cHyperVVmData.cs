@@ -41,7 +41,8 @@ namespace HyperVMgr
 
         /// <summary>
         /// Appends the summary fragment once per setting data whose identifier (6.2 and later) or
-        /// element name (earlier) equals strNameID. No match gives an empty string.
+        /// InstanceID "Microsoft:" and the GUID (earlier) matches strNameID. No match gives an empty
+        /// string.
         /// </summary>
         public static string GetAllVmsOtherProp(string strNameID)
         {
@@ -51,13 +52,13 @@ namespace HyperVMgr
             // quote is not doubled again. This keeps the id one WQL string literal.
             string escapedNameID = strNameID == null ? null : strNameID.Replace("\\", "\\\\").Replace("'", "\\'");
             System.OperatingSystem osInfo = System.Environment.OSVersion;
-            if (osInfo.Version.Major >= 6 && osInfo.Version.Minor >= 2)//win8
+            if (osInfo.Version >= new Version(6, 2))//win8
             {
                 selectQuery = string.Format(@"SELECT * FROM Msvm_VirtualSystemSettingData where VirtualSystemIdentifier = '{0}'", escapedNameID);
             }
             else
             {
-                selectQuery = string.Format(@"SELECT * FROM Msvm_VirtualSystemSettingData where ElementName = '{0}'", escapedNameID);
+                selectQuery = string.Format(@"SELECT * FROM Msvm_VirtualSystemSettingData where InstanceID = 'Microsoft:{0}'", escapedNameID);
             }
            
               ManagementObjectCollection virtualSystems = cHyperVUtility.GetVmCollections(selectQuery);
@@ -75,7 +76,8 @@ namespace HyperVMgr
         /// <summary>
         /// Only states 2 and 3 are accepted; any other value, or an unknown GUID, returns -1.
         /// Returns 0 if the machine is already in that state, on immediate completion, and for a
-        /// started job whatever JobCompleted reports. Otherwise it returns the WMI return code.
+        /// started job that completes; a failed job gives its error code. Otherwise it returns the
+        /// WMI return code.
         /// </summary>
         public static int ChangeVmState(string strNameGuid,int iNewState)
         {
@@ -104,11 +106,16 @@ namespace HyperVMgr
             ManagementBaseObject outParams = vm.InvokeMethod("RequestStateChange", inParams, null);
             if ((uint)outParams[@"ReturnValue"] == ReturnCode.Started)
             {
-                if (cHyperVUtility.JobCompleted(outParams, scope))
+                ushort uiErrorCode = 0;
+                if (cHyperVUtility.JobCompleted(outParams, scope, ref uiErrorCode))
                 {
                     System.Diagnostics.Trace.WriteLine(string.Format("VM '{0}' was renamed successfully.", vm["ElementName"]));
+                    ret = 0;
                 }
-                ret = 0;
+                else
+                {
+                    ret = uiErrorCode;
+                }
             }
             else if ((uint)outParams[@"ReturnValue"] == ReturnCode.Completed)
             {
@@ -170,7 +177,7 @@ namespace HyperVMgr
                 vmData = GetAllVmsOtherProp(virtualSystem["Name"].ToString());
                 result.Append(vmData);
                 ManagementObjectCollection allData;
-                if (osInfo.Version.Major >= 6 && osInfo.Version.Minor >= 2)//win8
+                if (osInfo.Version >= new Version(6, 2))//win8
                 {
                     allData = virtualSystem.GetRelated("Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState"
                                         , null, null, null, null, false, null);

@@ -14,11 +14,7 @@ namespace HyperVMgr.Tests
     {
         internal static bool IsV2
         {
-            get
-            {
-                Version v = Environment.OSVersion.Version;
-                return v.Major >= 6 && v.Minor >= 2;
-            }
+            get { return Environment.OSVersion.Version >= new Version(6, 2); }
         }
 
         internal static string NewFolder()

@@ -61,6 +61,9 @@ namespace HyperVMgr.Tests
 
             string definition = Path.Combine(folder, "exported", "Virtual Machines", guid + (IsV2 ? ".xml" : ".exp"));
             Assert.True(File.Exists(definition));
+            // Only the .exp form carries the export settings: 1 leaves the snapshots out.
+            Assert.True(IsV2 || File.ReadAllText(definition).Contains("<PROPERTY NAME=\"CopySnapshotConfiguration\" TYPE=\"sint32\"><VALUE>1</VALUE>"));
+            Assert.Equal(32773u, CExportVirtualSystemExConfigOnly.ExportVirtualSystemExConfigOnly(Guid.NewGuid().ToString(), folder));
             CImportVirtualSystemEx.DestroyVirtualSystem(guid);
             Assert.Equal(guid, CImportVirtualSystemEx.ImportVirtualSystemEx_Vs(definition, Path.Combine(folder, "exported"), false, null));
             Assert.Equal("<VHDFile><![CDATA[C:\\" + guid + ".vhd]]></VHDFile>", Listed(guid).Element("VHDFile").ToString());
@@ -75,6 +78,7 @@ namespace HyperVMgr.Tests
 
             Assert.Null(Listed(guid));
             Assert.Null(cHyperVUtility.GetTargetComputerByGuid(guid, Scope()));
+            Assert.Equal(32773u, CImportVirtualSystemEx.DestroyVirtualSystem(guid));
         }
 
         [Fact]

@@ -35,8 +35,7 @@ namespace HyperVMgr.Tests
 
             Assert.StartsWith("<Vm><VmName>", listing);
             Assert.Contains("<VmName><ID>" + guid + "</ID><ElementName><![CDATA[defined]]></ElementName><EnabledState>3</EnabledState>"
-                + (IsV2 ? "<NumberofProcessors>2</NumberofProcessors>" : "")
-                + "<VHDFile><![CDATA[C:\\" + guid + ".vhd]]></VHDFile><SnapshotDataRoot><![CDATA[" + package + "\\Snapshots]]></SnapshotDataRoot></VmName>", listing);
+                + "<NumberofProcessors>2</NumberofProcessors><VHDFile><![CDATA[C:\\" + guid + ".vhd]]></VHDFile><SnapshotDataRoot><![CDATA[" + package + "\\Snapshots]]></SnapshotDataRoot></VmName>", listing);
             Assert.DoesNotContain("<ID>" + Environment.MachineName + "</ID>", listing);
         }
 
@@ -46,8 +45,7 @@ namespace HyperVMgr.Tests
             string guid = Import(NewFolder(), null);
 
             Assert.Equal("<NumberofProcessors>2</NumberofProcessors>", GetSummaryInformationClass.GetVmStatusData(guid));
-            // Before 6.2 the settings are looked up by ElementName, which the GUID does not match.
-            Assert.Equal(IsV2 ? "<NumberofProcessors>2</NumberofProcessors>" : "", cHyperVVmData.GetAllVmsOtherProp(guid));
+            Assert.Equal("<NumberofProcessors>2</NumberofProcessors>", cHyperVVmData.GetAllVmsOtherProp(guid));
         }
 
         [Fact]
