@@ -66,7 +66,7 @@ namespace HyperVMgr
             {
                 inParams.Dispose();
                 virtualSystemService.Dispose();
-                return (uint)ReturnCode.InvalidParameter;
+                return ReturnCode.InvalidParameter;
             }
             inParams["ComputerSystem"] = targetComputer.Path.Path;
 
@@ -91,7 +91,7 @@ namespace HyperVMgr
 
             uint returnValue = (uint)outParams["ReturnValue"];
 
-            if ((uint)ReturnCode.Started == returnValue)
+            if (ReturnCode.Started == returnValue)
             {
                 ushort uiErrorCode = 0;
                 
@@ -104,7 +104,7 @@ namespace HyperVMgr
                     retVal = uiErrorCode;
                 }
             }
-            else if ((uint)ReturnCode.Completed == (uint)outParams["ReturnValue"])
+            else if (ReturnCode.Completed == (uint)outParams["ReturnValue"])
             {
                 retVal = 0;
             }
@@ -113,7 +113,7 @@ namespace HyperVMgr
                 Trace.WriteLine(string.Format("Export virtual system failed with error:{0}", (uint)outParams["ReturnValue"]));
                 // Any immediate failure is reduced to 4096, so callers cannot tell which error the
                 // call returned.
-                retVal = (uint)ReturnCode.Started;
+                retVal = ReturnCode.Started;
             }
 
             inParams.Dispose();

@@ -47,7 +47,7 @@ namespace HyperVMgr
 
             uint returnValue = (uint)modifySystemSettingsOutParams["ReturnValue"];
 
-            if ((uint)ReturnCode.Started == returnValue)
+            if (ReturnCode.Started == returnValue)
             {
                 if (cHyperVUtility.JobCompleted(modifySystemSettingsOutParams, scope))
                 {
@@ -60,7 +60,7 @@ namespace HyperVMgr
                     Trace.WriteLine(string.Format("Failed to Modify VM", string.Empty));
                 }
             }
-            else if ((uint)ReturnCode.Completed == returnValue)
+            else if (ReturnCode.Completed == returnValue)
             {
                 Trace.WriteLine(string.Format("VM '{0}' was renamed successfully.", vm["ElementName"]));
             }
@@ -85,11 +85,11 @@ namespace HyperVMgr
             // neither Completed nor Started.
             if (cHyperVUtility.ValidateOutput(outputParameters, scope) == 0)
             {
-                if ((uint)outputParameters["ReturnValue"] == (uint)ReturnCode.Completed)
+                if ((uint)outputParameters["ReturnValue"] == ReturnCode.Completed)
                 {
                     pvm = new ManagementObject((string)outputParameters["ImportedSystem"]);
                 }
-                if ((uint)outputParameters["ReturnValue"] == (uint)ReturnCode.Started)
+                if ((uint)outputParameters["ReturnValue"] == ReturnCode.Started)
                 {
                     using (ManagementObject job = new ManagementObject((string)outputParameters["Job"]))
                     {
@@ -231,7 +231,7 @@ namespace HyperVMgr
             ManagementBaseObject outParams =
                 virtualSystemService.InvokeMethod("GetVirtualSystemImportSettingData", inParams, null);
 
-            if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Started)
+            if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
             {
                 if (cHyperVUtility.JobCompleted(outParams, scope))
                 {
@@ -242,7 +242,7 @@ namespace HyperVMgr
                     Console.WriteLine("Failed to get the Import Setting Data");
                 }
             }
-            else if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Completed)
+            else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
             {
                 vsImportSettingData = (ManagementBaseObject)outParams["ImportSettingData"];
             }
@@ -295,7 +295,7 @@ namespace HyperVMgr
             ManagementBaseObject outParams =
                 virtualSystemService.InvokeMethod("ImportVirtualSystemEx", inParams, null);
 
-            if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Started)
+            if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
             {
                 // On success the GUID comes from the import settings' InstanceID; a failed job's
                 // code is kept in uiErrorCode but never returned, so the caller sees only an empty
@@ -308,7 +308,7 @@ namespace HyperVMgr
                     vmGuidPath = vmGuidPath.Substring(vmGuidPath.IndexOf(':') + 1);
                 }
             }
-            else if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Completed)
+            else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
             {
                 vmGuidPath = vsImportSettingData["InstanceID"].ToString();
                 vmGuidPath = vmGuidPath.Substring(vmGuidPath.IndexOf(':') + 1);
@@ -342,7 +342,7 @@ namespace HyperVMgr
             {
                 if (targetComputer == null)
                 {
-                    return (uint)ReturnCode.InvalidParameter;
+                    return ReturnCode.InvalidParameter;
                 }
                 using (ManagementObject virtualSystemManagementService =
                     cHyperVUtility.GetVirtualMachineManagementService(scope))
@@ -362,7 +362,7 @@ namespace HyperVMgr
                     }
                 }
             }
-            return (uint)ReturnCode.Completed;
+            return ReturnCode.Completed;
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace HyperVMgr
             {
                 inParams.Dispose();
                 virtualSystemService.Dispose();
-                return (uint)ReturnCode.InvalidParameter;
+                return ReturnCode.InvalidParameter;
             }
             inParams["ComputerSystem"] = targetComputer.Path.Path;
 
@@ -403,7 +403,7 @@ namespace HyperVMgr
                 virtualSystemService.InvokeMethod("DestroyVirtualSystem", inParams, null);
 
             uint retVal = 0;
-            if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Started)
+            if ((uint)outParams["ReturnValue"] == ReturnCode.Started)
             {
                 // A failed job gives its error code, and any other return value is returned as it is.
                 ushort uiErrorCode = 0;
@@ -412,7 +412,7 @@ namespace HyperVMgr
                     retVal = uiErrorCode;
                 }
             }
-            else if ((uint)outParams["ReturnValue"] == (uint)ReturnCode.Completed)
+            else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
             {
                 Console.WriteLine("VM '{0}' were deleted successfully.", targetComputer["ElementName"]);
             }

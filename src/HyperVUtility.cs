@@ -516,7 +516,7 @@ namespace HyperVMgr
             uint retval = 0;
             string desc = "The method call failed.";
 
-            if ((uint)outputParameters["ReturnValue"] == (uint)ReturnCode.Started)
+            if ((uint)outputParameters["ReturnValue"] == ReturnCode.Started)
             {
                 // The job object is built from its path alone and then given the scope, so the job
                 // is read in the namespace of the original call.
@@ -551,7 +551,7 @@ namespace HyperVMgr
                     }
                 }
             }
-            else if ((uint)outputParameters["ReturnValue"] != (uint)ReturnCode.Completed)
+            else if ((uint)outputParameters["ReturnValue"] != ReturnCode.Completed)
             {
                 retval = (uint)outputParameters["ReturnValue"];
 
