@@ -146,7 +146,7 @@ namespace HyperVMgr
                                     using (ManagementObject realizedSystemJob =
                                         new ManagementObject((string)realizePlannedSystemOutputParameters["Job"]))
                                     {
-                                        using (ManagementObjectCollection this_pvm =
+                                        using (ManagementObjectCollection realizedSystems =
                                             realizedSystemJob.GetRelated(
                                                 "Msvm_ComputerSystem",
                                                 "Msvm_AffectedJobElement",
@@ -157,7 +157,7 @@ namespace HyperVMgr
                                                 false,
                                                 null))
                                         {
-                                            pvm = cHyperVUtility.GetFirstObjectFromCollection(this_pvm);
+                                            pvm = cHyperVUtility.GetFirstObjectFromCollection(realizedSystems);
                                             // Name is the machine's GUID, which is what
                                             // DestroyVirtualSystem and export expect.
                                             returnVmNameGuid = pvm["name"].ToString();
@@ -273,7 +273,7 @@ namespace HyperVMgr
         private static string ImportVirtualSystemEx(string importDirectory, bool GenerateNewId, string strNewVMName)
         {
             UInt16 uiErrorCode = 0;
-            string vmGuidPath = "";
+            string vmNameGuid = "";
             string scopeString = "root\\virtualization";
             //
             //  Connect to namespace and bind to the object
@@ -302,26 +302,26 @@ namespace HyperVMgr
                 // string.
                 if (cHyperVUtility.JobCompleted(outParams, scope, ref uiErrorCode))
                 {
-                    vmGuidPath = vsImportSettingData["InstanceID"].ToString();
+                    vmNameGuid = vsImportSettingData["InstanceID"].ToString();
                     // The GUID is the part after the first colon; with no colon, IndexOf returns
                     // -1 and the whole ID is kept.
-                    vmGuidPath = vmGuidPath.Substring(vmGuidPath.IndexOf(':') + 1);
+                    vmNameGuid = vmNameGuid.Substring(vmNameGuid.IndexOf(':') + 1);
                 }
             }
             else if ((uint)outParams["ReturnValue"] == ReturnCode.Completed)
             {
-                vmGuidPath = vsImportSettingData["InstanceID"].ToString();
-                vmGuidPath = vmGuidPath.Substring(vmGuidPath.IndexOf(':') + 1);
+                vmNameGuid = vsImportSettingData["InstanceID"].ToString();
+                vmNameGuid = vmNameGuid.Substring(vmNameGuid.IndexOf(':') + 1);
             }
             else
             {
-                vmGuidPath = "";
+                vmNameGuid = "";
             }
             inParams.Dispose();
             outParams.Dispose();
             virtualSystemService.Dispose();
 
-            return vmGuidPath;
+            return vmNameGuid;
         }
 
         #region "Destroy a Virtual System"

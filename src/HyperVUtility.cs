@@ -304,7 +304,7 @@ namespace HyperVMgr
         /// </summary>
         public static ManagementObject GetResourceAllocationsettingDataDefault(ManagementScope scope, ushort resourceType, string resourceSubType, string otherResourceType)
         {
-            ManagementObject vhdSettingDataDefault = null;
+            ManagementObject defaultSettingData = null;
 
             string query = string.Format(
                 "select * from Msvm_ResourcePool where ResourceType = '{0}' and ResourceSubType ='{1}' and OtherResourceType = '{2}'",
@@ -331,28 +331,28 @@ namespace HyperVMgr
 
                 // there should be only one
 
-                foreach (ManagementObject comp in resPools)
+                foreach (ManagementObject pool in resPools)
                 {
                     // get all the related AllocationCapabilities
-                    ManagementObjectCollection comps = comp.GetRelated("Msvm_AllocationCapabilities");
+                    ManagementObjectCollection capabilities = pool.GetRelated("Msvm_AllocationCapabilities");
 
                     // based on whether the ValueRole property is set to 0
-                    // retrieve the corresponding settings from th
-                    // SettingsDefineCapbilities class
-                    foreach (ManagementObject comp1 in comps)
+                    // retrieve the corresponding settings from the
+                    // SettingsDefineCapabilities class
+                    foreach (ManagementObject capability in capabilities)
                     {
-                        ManagementObjectCollection comps2 =
-                         comp1.GetRelationships("Msvm_SettingsDefineCapabilities");
+                        ManagementObjectCollection settingsDefineCapabilities =
+                         capability.GetRelationships("Msvm_SettingsDefineCapabilities");
 
-                        foreach (ManagementObject comp2 in comps2)
+                        foreach (ManagementObject settingsDefineCapability in settingsDefineCapabilities)
                         {
                             // ValueRole 0 marks the default settings; the break leaves only the
                             // inner loop, so a later capability with a default entry replaces an
                             // earlier one.
-                            if (Convert.ToInt16(comp2["ValueRole"]) == (ushort)ValueRole.Default)
+                            if (Convert.ToInt16(settingsDefineCapability["ValueRole"]) == (ushort)ValueRole.Default)
                             {
-                                vhdSettingDataDefault = new ManagementObject(
-                                    comp2["PartComponent"].ToString());
+                                defaultSettingData = new ManagementObject(
+                                    settingsDefineCapability["PartComponent"].ToString());
 
                                 break;
                             }
@@ -361,7 +361,7 @@ namespace HyperVMgr
                 }
             }
 
-            return vhdSettingDataDefault;
+            return defaultSettingData;
         }
 
         /// <summary>

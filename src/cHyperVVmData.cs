@@ -17,7 +17,7 @@ namespace HyperVMgr
         }
 
         /// <summary>
-        /// get all vhd file full path form config.xml 
+        /// get all vhd file full path from config.xml 
         /// </summary>
         public static string GetAllVhdFromXml(string strXmlPath)
         {
@@ -183,17 +183,17 @@ namespace HyperVMgr
                                         , null, null, null, null, false, null);
                     // First() throws if a machine has no associated setting data.
                     ManagementObject vmsd = allData.Cast<ManagementObject>().First();
-                    ManagementObjectCollection systemSettings =
+                    ManagementObjectCollection storageSettings =
                         vmsd.GetRelated("Msvm_StorageAllocationSettingData",
                         "Msvm_VirtualSystemSettingDataComponent", null,
                         null, null, null, false, null);
-                    foreach (ManagementObject bootSourceSetting in systemSettings)
+                    foreach (ManagementObject storageSetting in storageSettings)
                     {
                         // Only allocations of resource type 31 are reported. A missing
                         // HostResource yields an empty VHDFile element.
-                        if ((UInt16)bootSourceSetting["ResourceType"] == 31)
+                        if ((UInt16)storageSetting["ResourceType"] == 31)
                         {
-                            string[] connections = bootSourceSetting["HostResource"] as string[];
+                            string[] connections = storageSetting["HostResource"] as string[];
                             string vhdFile = connections == null ? "" : connections[0];
                             result.AppendFormat(@"<VHDFile><![CDATA[{0}]]></VHDFile>", vhdFile);
                         }
