@@ -57,7 +57,7 @@ namespace HyperVMgr
                 }
                 else
                 {
-                    Trace.WriteLine(string.Format("Failed to Modify VM", string.Empty));
+                    Trace.WriteLine("Failed to Modify VM");
                 }
             }
             else if (ReturnCode.Completed == returnValue)

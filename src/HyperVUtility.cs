@@ -151,9 +151,7 @@ namespace HyperVMgr
                 // operating in a cluster environment for which
                 // multiple computer resources may have
                 // the same name.
-                ManagementObject pvm = GetFirstObjectFromCollection(computerNames);
-
-                return pvm;
+                return GetFirstObjectFromCollection(computerNames);
             }
         }
 
@@ -466,8 +464,7 @@ namespace HyperVMgr
             using (ManagementClass serviceClass = new ManagementClass("Msvm_VirtualSystemManagementService"))
             {
                 serviceClass.Scope = scope;
-                ManagementObject service = GetFirstObjectFromCollection(serviceClass.GetInstances());
-                return service;
+                return GetFirstObjectFromCollection(serviceClass.GetInstances());
             }
         }
 

@@ -70,7 +70,7 @@ namespace HyperVMgr
                 }
                 else
                 {
-                    Trace.WriteLine(string.Format("Failed to Modify VM"));
+                    Trace.WriteLine("Failed to Modify VM");
                 }
             }
             else if ((uint)outMethodResults["ReturnValue"] == ReturnCode.Completed)

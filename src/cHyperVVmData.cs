@@ -62,12 +62,9 @@ namespace HyperVMgr
             }
            
               ManagementObjectCollection virtualSystems = cHyperVUtility.GetVmCollections(selectQuery);
-            string vmData;
             foreach (ManagementObject virtualSystem in virtualSystems)
             {
-                
-                vmData = GetSummaryInformationClass.GetVmStatusData(strNameID);
-                result.Append(vmData);
+                result.Append(GetSummaryInformationClass.GetVmStatusData(strNameID));
             }
    
             return result.ToString();
@@ -156,8 +153,6 @@ namespace HyperVMgr
                 result.Append("</Vm>");
                 return result.ToString();
             }
-            string vmData;
-
             foreach (ManagementObject virtualSystem in virtualSystems)
             {
                 // The query returns every Msvm_ComputerSystem, and only those reporting
@@ -174,8 +169,7 @@ namespace HyperVMgr
 
                 result.AppendFormat(@"<EnabledState>{0}</EnabledState>",virtualSystem["EnabledState"].ToString());
                 
-                vmData = GetAllVmsOtherProp(virtualSystem["Name"].ToString());
-                result.Append(vmData);
+                result.Append(GetAllVmsOtherProp(virtualSystem["Name"].ToString()));
                 ManagementObjectCollection allData;
                 if (osInfo.Version >= new Version(6, 2))//win8
                 {
